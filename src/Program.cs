@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -274,5 +275,43 @@ internal sealed class RuntimeInstaller {
                 finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
             }
         }, cancel);
+    }
+}
+
+internal static class Program {
+    [STAThread]
+    private static void Main() {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        RuntimeInstaller installer;
+        try {
+            using (var stream = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime.json"))) {
+                var json = new DataContractJsonSerializer(typeof(Release), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+                installer = new RuntimeInstaller((Release)json.ReadObject(stream), Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Buggcraft", "runtime"));
+            }
+        } catch (Exception e) {
+            // A missing, unreadable or refused manifest ends the program before the window opens.
+            Log.Exception("runtime manifest rejected", e);
+            MessageBox.Show(e.Message, "Buggcraft", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+        Application.Run(new InstallWindow(installer));
+    }
+
+    /// <summary>
+    /// Runs the launcher jar beside the executable on the installed runtime and waits for it to
+    /// exit. A non-zero exit code is thrown, so the window shows it with its retry button.
+    /// </summary>
+    public static async Task LaunchAsync(string java) {
+        var directory = AppDomain.CurrentDomain.BaseDirectory;
+        var start = new ProcessStartInfo(java, "-jar \"" + Path.Combine(directory, "Buggcraft.jar") + "\"") {
+            WorkingDirectory = directory, UseShellExecute = false
+        };
+        using (var process = Process.Start(start)) {
+            await Task.Run(() => process.WaitForExit());
+            Log.Write("launcher exited", "exit_code=" + process.ExitCode);
+            if (process.ExitCode != 0) throw new InvalidOperationException("启动器异常退出，退出代码：" + process.ExitCode + "。");
+        }
     }
 }
