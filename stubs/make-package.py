@@ -14,16 +14,15 @@ with tempfile.TemporaryDirectory() as work:
     subprocess.run(["mcs", "-nologo", "-out:" + os.path.join(work, "javaw.exe"), os.path.join(here, "javaw.cs")], check=True)
     with open(os.path.join(work, "javaw.exe"), "rb") as f:
         files = {"bin/javaw.exe": f.read()}
-zip_path = os.path.join(folder, "runtime.zip")
-with zipfile.ZipFile(zip_path, "w", zipfile.ZIP_DEFLATED) as package:
+archive = os.path.join(folder, "runtime.zip")
+with zipfile.ZipFile(archive, "w", zipfile.ZIP_DEFLATED) as package:
     for name, data in files.items():
         package.writestr(name, data)
-with open(zip_path, "rb") as f:
+with open(archive, "rb") as f:
     data = f.read()
-os.rename(zip_path, os.path.join(folder, "runtime-" + sha256(data)[:16] + ".zip"))
 manifest = {
     "schema": 1, "platform": "windows-x64", "version": sha256(data)[:16], "sha256": sha256(data), "size": len(data),
-    "archive": "runtime-" + sha256(data)[:16] + ".zip", "entrypoint": "bin/javaw.exe", "urls": urls,
+    "archive": "runtime.zip", "entrypoint": "bin/javaw.exe", "urls": urls,
     "files": [{"path": name, "size": len(body), "sha256": sha256(body)} for name, body in files.items()],
 }
 with open(os.path.join(folder, "runtime.json"), "w") as f:
