@@ -20,8 +20,9 @@ with zipfile.ZipFile(archive, "w", zipfile.ZIP_DEFLATED) as package:
         package.writestr(name, data)
 with open(archive, "rb") as f:
     data = f.read()
+digest = sha256(data)
 manifest = {
-    "schema": 1, "platform": "windows-x64", "version": sha256(data)[:16], "sha256": sha256(data), "size": len(data),
+    "schema": 1, "platform": "windows-x64", "version": digest[:16], "sha256": digest, "size": len(data),
     "archive": "runtime.zip", "entrypoint": "bin/javaw.exe", "urls": urls,
     "files": [{"path": name, "size": len(body), "sha256": sha256(body)} for name, body in files.items()],
 }
