@@ -30,9 +30,9 @@ internal sealed class InstallWindow : Form {
         retry.Click += async (sender, args) => await StartAsync(); FormClosing += (sender, args) => cancel.Cancel();
     }
     private async Task StartAsync() {
-        Action<string, int> report = Report; retry.Visible = false;
+        retry.Visible = false;
         try {
-            string java = await installer.EnsureAsync(report, cancel.Token);
+            string java = await installer.EnsureAsync(Report, cancel.Token);
             // Hidden rather than closed so the catch can Show it again if the launch fails.
             Hide(); await Program.LaunchAsync(java); Close();
         } catch (OperationCanceledException) {
