@@ -145,19 +145,19 @@ internal sealed class RuntimeInstaller {
                     archive = downloaded;
                     var fetched = false;
                     foreach (var url in release.urls ?? new string[0]) {
-                        Uri u;
+                        Uri uri;
                         // A non-HTTPS URL aborts the whole install instead of being skipped.
-                        if (!Uri.TryCreate(url, UriKind.Absolute, out u) || u.Scheme != "https")
+                        if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != "https")
                             throw new InvalidDataException("下载地址必须使用 HTTPS。");
                         try {
-                            Log.Write("downloading runtime", "host=" + u.Authority + "; expected_bytes=" + release.size);
+                            Log.Write("downloading runtime", "host=" + uri.Authority + "; expected_bytes=" + release.size);
                             progress("下载启动器运行包…", 0);
                             using (var handler = new HttpClientHandler { AllowAutoRedirect = true })
                             using (var http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(15) }) {
                                 // SecurityProtocol is global and is set before the first request,
                                 // so only TLS 1.2 is offered for these downloads.
                                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                                using (var response = await http.GetAsync(u, HttpCompletionOption.ResponseHeadersRead, cancel)) {
+                                using (var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancel)) {
                                     response.EnsureSuccessStatusCode();
                                     // Redirects are followed automatically, so the final URI is
                                     // checked again after the response arrives.
